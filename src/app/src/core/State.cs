@@ -1,0 +1,7 @@
+enum State
+{
+    NoClub,
+    Ok,
+    Busy,
+    Error,
+}
