@@ -18,9 +18,10 @@ class ApiException : Exception
 
 static class Api
 {
-    const string Url = "https://project.example";
-    const string Key = "YOUR_PUBLISHABLE_KEY";
-    const int CallbackPort = 47321;
+    // SUPABASE_URL 이 있으면 Config.SupabaseUrl 대신 쓴다 (이 컴퓨터의 stand-in 등)
+    static readonly string Url = Environment.GetEnvironmentVariable("SUPABASE_URL") ?? Config.SupabaseUrl;
+    const string Key = Config.AnonKey;
+    const int CallbackPort = Config.CallbackPort;
     const string CallbackPath = "/callback";
 
     static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
