@@ -47,6 +47,8 @@ def with_code(url, code):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keep-alive, as the hosted project answers
+
     def do_GET(self):
         self.handle_call(self.get)
 
