@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -69,8 +68,10 @@ public class JobTests
     public async Task ChosenClubGetsEachFinishedLogOnce()
     {
         await SignIn();
+        // b-utf16 과 b-utf8 은 같은 경기: 글자가 제대로 읽히면 클럽에는 한 번만 더해진다
+        const string ilios = "[21:00] 0,match_start,일리오스\n[21:12] 1,match_end,0,3\n";
         Sandbox.Logs(("a.txt", "[20:01] 0,match_start,Busan\n[20:15] 1,match_end,2,1\n", new UTF8Encoding(false)),
-            ("b.txt", "[21:00] 0,match_start,일리오스\n[21:12] 1,match_end,0,3\n", Encoding.Unicode),
+            ("b-utf16.txt", ilios, Encoding.Unicode), ("b-utf8.txt", ilios, Encoding.UTF8),
             ("c.txt", "[22:00] 0,match_start,Dorado\n", new UTF8Encoding(false)));
         Store.ClubId = Store.ClubName = null;
         using (var app = new TrayApp(false))
@@ -86,12 +87,13 @@ public class JobTests
             Store.Load();
             Assert.Equal(club.ClubId, Store.ClubId);
             var uploaded = Path.Combine(Store.Dir, "uploaded-" + club.ClubId + ".txt");
-            Assert.Equal(new[] { "a.txt|added", "b.txt|added" },
-                File.ReadAllLines(uploaded).Select(l => l.Split('|')).Select(p => p[0] + "|" + p[3]).OrderBy(l => l));
+            var marked = File.ReadAllLines(uploaded).Select(l => l.Split('|')).ToList();
+            Assert.Equal(new[] { "a.txt", "b-utf16.txt", "b-utf8.txt" }, marked.Select(p => p[0]).OrderBy(n => n));
+            Assert.Equal(new[] { "added", "added", "duplicate" }, marked.Select(p => p[3]).OrderBy(a => a));
             Assert.StartsWith("오늘 추가한 로그 2개 · 마지막 업로드 " + DateTime.Now.ToString("yyyy-MM-dd"), Status(app).Detail);
 
             await app.Upload();
-            Assert.Equal(2, File.ReadAllLines(uploaded).Length);
+            Assert.Equal(3, File.ReadAllLines(uploaded).Length);
         }
     }
 
