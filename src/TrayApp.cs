@@ -50,7 +50,6 @@ class TrayApp : Form
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Theme.BgBottom;
-        ForeColor = Theme.Text;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
 
         dots = Accents.Select(Dot).ToArray();
@@ -96,7 +95,7 @@ class TrayApp : Form
                 Store.Save();
             }
             timer.Start();
-            if (Api.LoggedIn) LoadClubs();
+            if (Api.LoggedIn) _ = LoadClubs();
             if (startup) value = false;
         }
         base.SetVisibleCore(value);
@@ -359,7 +358,7 @@ class TrayApp : Form
             }
             Store.LastUpload = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             Store.Save();
-            SetState(State.Ok, "자동 업로드 중 · " + Store.ClubName,
+            SetState(State.Ok, "자동 업로드 중",
                 "오늘 추가한 로그 " + Store.TodayCount() + "개 · 마지막 업로드 " + Store.LastUpload);
         }
         catch (Exception ex) { Fail("업로드 실패", ex); }
