@@ -139,7 +139,7 @@ class TrayApp : Form
     // 로그인 여부에 맞는 컨트롤만 창에 두고 위에서부터 배치한다
     void ShowView()
     {
-        int m = Theme.S(24), w = Theme.S(420) - 2 * m, y = Theme.S(196);
+        int m = Theme.S(24), w = Theme.S(420) - 2 * m;
         SuspendLayout();
         Controls.Clear();
         status.SetBounds(m, Theme.S(84), w, Theme.S(86));
@@ -147,7 +147,7 @@ class TrayApp : Form
         if (Api.LoggedIn)
         {
             logoutButton.SetBounds(m + w - Theme.S(110), Theme.S(188), Theme.S(110), Theme.S(34));
-            y = Theme.S(262);
+            int y = Theme.S(262);
             foreach (var card in cards)
             {
                 card.SetBounds(m, y, w, Theme.S(44));
