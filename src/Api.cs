@@ -104,7 +104,11 @@ static class Api
                 using (client)
                 using (var stream = client.GetStream())
                 {
-                    var line = new StreamReader(stream, Encoding.ASCII).ReadLine();
+                    string line;
+                    using (ct.Register(client.Close))
+                        try { line = await new StreamReader(stream, Encoding.ASCII).ReadLineAsync(); }
+                        catch when (ct.IsCancellationRequested) { throw new ApiException("로그인 시간이 지났습니다"); }
+                    if (line == null) continue;   // 요청 없이 닫힌 연결 (브라우저의 미리 연결 등)
                     var query = Logic.QueryOf(line);
                     var code = query == null ? null : Logic.Param(query, "code");
                     var err = query == null ? null : (Logic.Param(query, "error_description") ?? Logic.Param(query, "error"));

@@ -343,7 +343,14 @@ class TrayApp : Form
             var files = Directory.Exists(LogDir) ? Directory.GetFiles(LogDir, "*.txt") : new string[0];
             for (int i = 0; i < files.Length; i++)
             {
-                var bytes = File.ReadAllBytes(files[i]);
+                // 게임이 쓰고 있는 (아직 끝나지 않은) 경기의 로그도 읽을 수 있게 쓰기 공유로 연다
+                byte[] bytes;
+                using (var log = new FileStream(files[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var copy = new MemoryStream())
+                {
+                    log.CopyTo(copy);
+                    bytes = copy.ToArray();
+                }
                 var name = Path.GetFileName(files[i]);
                 if (done.Contains(name + "|" + bytes.Length) || !Logic.HasMatchEnd(bytes)) continue;
 

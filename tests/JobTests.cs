@@ -65,6 +65,35 @@ public class JobTests
     }
 
     [Fact]
+    public async Task SilentConnectionNeitherHoldsNorEndsTheSignIn()
+    {
+        // 요청 줄을 보내지 않는 연결 (브라우저의 미리 연결 등)
+        using (var cts = new CancellationTokenSource())
+        using (var silent = new System.Net.Sockets.TcpClient())
+        {
+            var login = Api.Login("email", Mina, cts.Token);
+            silent.Connect("127.0.0.1", Config.CallbackPort);
+            cts.CancelAfter(500);
+            Assert.Same(login, await Task.WhenAny(login, Task.Delay(5000)));
+            Assert.Equal("로그인 시간이 지났습니다", (await Assert.ThrowsAsync<ApiException>(() => login)).Message);
+            Sandbox.Next("mail to " + Mina);
+        }
+        // 요청 없이 닫히면 그 뒤에 온 링크로 로그인된다
+        Api.Logout();
+        using (var silent = new System.Net.Sockets.TcpClient())
+        {
+            var login = Api.Login("email", Mina, CancellationToken.None);
+            silent.Connect("127.0.0.1", Config.CallbackPort);
+            var link = Sandbox.OpenMailedLink(Mina);
+            await Task.Delay(500);
+            silent.Close();
+            await link;
+            await login;
+            Assert.True(Api.LoggedIn);
+        }
+    }
+
+    [Fact]
     public async Task ChosenClubGetsEachFinishedLogOnce()
     {
         await SignIn();

@@ -60,7 +60,7 @@ static class Sandbox
     }
 
     // stand-in 이 출력한 줄 가운데 prefix 로 시작하는 다음 줄
-    static string Next(string prefix)
+    public static string Next(string prefix)
     {
         string line;
         while (!Output.TryTake(out line, TimeSpan.FromSeconds(10)) || !line.StartsWith(prefix))
