@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-// Reine Logik - ohne UI, ohne Seiteneffekte.
+// 순수 로직 — UI 도 부수 효과도 없다.
 static class Logic
 {
     static readonly byte[] EndUtf8 = Encoding.UTF8.GetBytes(",match_end,");
@@ -48,8 +48,8 @@ static class Logic
         return s.Length > 63 ? s.Substring(0, 62) + "…" : s;
     }
 
-    // PKCE: der Verifier bleibt auf dem Rechner, nur die Challenge geht
-    // in die URL – ein Abfangen des Callbacks nützt einem Dritten nichts.
+    // PKCE: verifier 는 이 컴퓨터에 남고 challenge 만 URL 에 실린다
+    // — 콜백을 가로채도 제3자에게는 쓸모가 없다.
     public static string NewVerifier()
     {
         byte[] bytes = new byte[32];

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-// Paths, settings, Upload-Verlauf.
+// 경로, 설정, 업로드 기록.
 static class Store
 {
     public static readonly string Dir;
@@ -12,8 +12,8 @@ static class Store
 
     public static string ClubId;
     public static string ClubName;
-    public static string LastUpload;     // Datum des letzten Laufs
-    public static bool AutostartInit;    // wurde Autostart je gesetzt?
+    public static string LastUpload;     // 마지막 실행 날짜
+    public static bool AutostartInit;    // 자동 실행을 한 번이라도 설정했는가?
 
     static Store()
     {
@@ -48,9 +48,9 @@ static class Store
         }, Encoding.UTF8);
     }
 
-    // Upload-Verlauf pro Club
+    // 클럽별 업로드 기록
 
-    // "Name|Größe|Datum|Ergebnis"
+    // "이름|크기|날짜|결과"
     static string UploadedFile => Path.Combine(Dir, "uploaded-" + ClubId + ".txt");
 
     public static HashSet<string> Uploaded()
